@@ -1,0 +1,357 @@
+using System;
+using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+
+public partial class SyncStream : IDisposable
+{
+	private static int BufferSize = 1024 * 64;
+
+	private FileStream MyFile;
+	private string FullFilePath;
+	private DevConfigs.ReceiverBrand brand;
+
+	private byte[] readBuf;
+
+	private FIFOStream[] StreamArr;
+
+	private Mutex FillBufferMut;
+	private Mutex usbFillBufferMut;
+
+	private readonly Usb_Port UsbInterface = new Usb_Port();
+	private unsafe void* UsbhPort = null;
+	private unsafe sbyte* UsbConName = null;
+	private bool usbExist = false;
+
+	private readonly Com_Port ComInterface = new Com_Port();
+	private unsafe void* ComhPort;
+	private bool comExist = false;
+	private int mBaudRate;
+	private unsafe sbyte* ComName = null;
+	private int mReadTimeout;
+
+	private void RemoveReadBufferDummy(object sender, EventArgs e)
+	{
+		RemoveReadBuffer((FIFOStream)sender);
+	}
+
+	private void ReleaseStreams()
+	{
+		// The source is closed before the readers are unhooked, so they stop raising command,
+		// close and refill events back into this object.
+		Close();
+		for (int num = 0; num < StreamArr.Length; num++)
+		{
+			StreamArr[num].EndWrite();
+			StreamArr[num].SendCommandEvent -= Write;
+			StreamArr[num].StreamClosed -= RemoveReadBufferDummy;
+			StreamArr[num].LowBuffer -= FillBuffer;
+			StreamArr[num].usbLowBuffer -= usbFillBuffer;
+		}
+	}
+
+	[HandleProcessCorruptedStateExceptions]
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	{
+		if (disposing)
+		{
+			// The nested finally blocks dispose both port interfaces even if releasing the readers
+			// throws.
+			try
+			{
+				ReleaseStreams();
+			}
+			finally
+			{
+				try
+				{
+					((IDisposable)ComInterface).Dispose();
+				}
+				finally
+				{
+					((IDisposable)UsbInterface).Dispose();
+				}
+			}
+		}
+	}
+	
+	public void Dispose()
+	{
+		Dispose(true);
+		GC.SuppressFinalize(this);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe bool Open()
+	{
+		// The source is chosen in a fixed order: a flagged COM port first, then a recorded file
+		// path, and only then USB.
+		if (comExist)
+		{
+			bool flag = false;
+			while (true)
+			{
+				if (flag)
+				{
+					break;
+				}
+				try
+				{
+					void* comhPort = ComInterface.Open_Com(ComName, (!comExist) ? 0 : mBaudRate);
+					ComhPort = comhPort;
+					if (comhPort == null)
+					{
+						return false;
+					}
+					flag = true;
+				}
+				catch (IOException)
+				{
+					return false;
+				}
+				catch (UnauthorizedAccessException)
+				{
+					return false;
+				}
+			}
+		}
+		else if (FullFilePath != null)
+		{
+			try
+			{
+				// FileShare.Read lets other processes read the recording while it is open. Any
+				// failure makes Open return false.
+				MyFile = new FileStream(FullFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+		else
+		{
+			// An existing USB handle is reused, so calling Open again does not initialise the
+			// device a second time.
+			if (UsbhPort == null)
+			{
+				UsbhPort = UsbInterface.Init_USB(UsbConName);
+			}
+			if (UsbhPort == null)
+			{
+				usbExist = false;
+				return false;
+			}
+			usbExist = true;
+		}
+		return true;
+	}
+
+	public unsafe void Close()
+	{
+		// Only one source is closed. A COM handle takes priority over the file, and the file takes
+		// priority over USB. Every reader is ended afterwards whichever branch ran.
+		if (ComhPort != null)
+		{
+			try
+			{
+				if (comExist)
+				{
+					void* comhPort = ComhPort;
+					if (comhPort != null)
+					{
+						ComInterface.Close_Com(comhPort);
+						ComhPort = null;
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+		}
+		else
+		{
+			FileStream myFile = MyFile;
+			if (myFile != null)
+			{
+				myFile.Close();
+				MyFile = null;
+			}
+			else if (UsbhPort != null)
+			{
+				UsbInterface.Close_Usb(UsbhPort);
+				UsbhPort = null;
+			}
+		}
+		for (int i = 0; i < StreamArr.Length; i++)
+		{
+			StreamArr[i].EndWrite();
+		}
+	}
+
+	public void DiscardInBuffer()
+	{
+		
+	}
+	public FIFOStream GetReadBuffer()
+	{
+		FIFOStream fIFOStream = new FIFOStream(SyncStream.BufferSize, this.brand);
+		fIFOStream.SendCommandEvent += new FIFOStream.SendCommand(this.Write);
+		fIFOStream.StreamClosed += new EventHandler(this.RemoveReadBufferDummy);
+		fIFOStream.LowBuffer += new EventHandler(this.FillBuffer);
+		fIFOStream.usbLowBuffer += new EventHandler(this.usbFillBuffer);
+		if (this.comExist)
+		{
+			// Readers created while COM is selected get a low-buffer threshold of 1.0; readers for
+			// other sources keep their default.
+			fIFOStream.LowBufThreshold = 1.0;
+		}	
+		Array.Resize<FIFOStream>(ref this.StreamArr, this.StreamArr.Length + 1);
+		this.StreamArr[this.StreamArr.Length - 1] = fIFOStream;
+		return this.StreamArr[this.StreamArr.Length - 1];
+	}
+	public void RemoveReadBuffer(FIFOStream stream)
+	{
+		int num = 0;
+		FIFOStream[] streamArr = this.StreamArr;
+		int num2 = streamArr.Length;
+		for (int num3 = num2; num < num3; num++)
+		{
+			if (streamArr[num] == stream)
+			{
+				break;
+			}
+		}
+		if (num < num2)
+		{
+			// Swap-remove: the last reader fills the freed slot and the array shrinks by one, so
+			// reader order is not kept. Only the first match is removed, and a stream that is not
+			// in the array leaves it unchanged.
+			streamArr[num] = streamArr[num2 - 1];
+			Array.Resize<FIFOStream>(ref this.StreamArr, this.StreamArr.Length - 1);
+		}
+	}
+
+	public unsafe void CheckUsbStatus()
+	{
+		if (UsbInterface.Check_Device(UsbConName))
+		{
+			usbExist = true;
+		}
+		else
+		{
+			usbExist = false;
+		}
+	}
+
+	public void CheckComStatus([MarshalAs(UnmanagedType.U1)] bool status)
+	{
+		comExist = status;
+	}
+
+	public unsafe void* Port
+	{
+		get { return ComhPort; }
+	}
+	public string LogPath
+	{
+		set
+		{
+			// The new writer is installed before the old one is flushed and closed. A null value
+			// stops logging, and each file is opened for append.
+			BinaryWriter sw = this.bw;
+			if(value != null)
+			{
+				this.bw = new BinaryWriter(new FileStream(value, FileMode.Append, FileAccess.Write,FileShare.Read, BufferSize), Encoding.ASCII);
+			}
+			else
+				this.bw = null;
+			if(sw != null)
+			{
+				sw.Flush();
+				sw.Close();
+			}
+		}
+	}
+	public int ReadTimeout
+	{
+		get{ return mReadTimeout;  }
+		set { mReadTimeout = value; }
+	}
+
+	public int WriteTimeout
+	{
+		get { return mReadTimeout; }
+		set { mReadTimeout = value; }
+	}
+
+	public unsafe bool IsOpen
+	{
+		[return: MarshalAs(UnmanagedType.U1)]
+		get
+		{
+			// Once COM is selected, only the COM handle decides the result, even if a USB handle
+			// or file is still held.
+			if (comExist)
+			{
+				int num;
+				if ((long)ComhPort == 0)
+				{
+					num = 0;
+				}
+				else
+				{
+					num = 1;
+				}
+				return num != 0;
+			}
+			if (UsbhPort != null && usbExist)
+			{
+				return true;
+			}
+			int num2;
+			if (this.MyFile == null)
+			{
+				num2 = 0;
+			}
+			else
+			{
+				num2 = 1;
+			}
+			return num2 != 0;
+		}
+	}
+	public unsafe int BaudRate
+	{
+		get
+		{
+			if(comExist)
+				return mBaudRate;
+			return 0;
+		}
+		set
+		{
+			// Without a COM port the value is dropped. With COM selected but the port closed, the
+			// rate is still stored so the next Open uses it.
+			if (comExist)
+			{
+				void* comhPort = ComhPort;
+				if (comhPort != null)
+				{
+					ComInterface.Set_Com(comhPort, value);
+					mBaudRate = value;
+				}
+				else
+				{
+					mBaudRate = value;
+				}
+			}
+		}
+	}
+	public BinaryWriter bw;
+	public SyncStream BridgeStream;
+	public string logfileName;
+	public bool logfileType;
+	public int logfileSize;
+}
