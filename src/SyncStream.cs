@@ -4,6 +4,7 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using GNNAV2;
 
 public partial class SyncStream : IDisposable
 {
@@ -31,6 +32,120 @@ public partial class SyncStream : IDisposable
 	private int mBaudRate;
 	private unsafe sbyte* ComName = null;
 	private int mReadTimeout;
+
+	/// <summary>
+	/// A source on a COM port name (selected with CheckComStatus(true)) or a USB connection name.
+	/// Its readers parse binary frames of the given brand.
+	/// </summary>
+	public unsafe SyncStream(string PortName, DevConfigs.ReceiverBrand Brand)
+	{
+		brand = Brand;
+		StreamArr = new FIFOStream[0];
+		readBuf = new byte[BufferSize];
+		FillBufferMut = new Mutex();
+		usbFillBufferMut = new Mutex();
+		mBaudRate = Main.ComConfigsWrapper.Baudlist[Main.ComConfigsWrapper.BaudlistDefaultIndex];
+		ComName = (sbyte*)Marshal.StringToHGlobalAnsi(PortName);
+		UsbConName = ComName;
+	}
+
+	/// <summary>
+	/// A source on a recorded file.
+	/// </summary>
+	public SyncStream(FileInfo RecordedFile, DevConfigs.ReceiverBrand Brand)
+		: this((string)null, Brand)
+	{
+		FullFilePath = RecordedFile.FullName;
+	}
+
+	/// <summary>
+	/// Sends a command to the open COM port or USB device.
+	/// </summary>
+	public unsafe void Write(byte[] buf, int offset, int count)
+	{
+		fixed (byte* p = buf)
+		{
+			if (ComhPort != null)
+				Module1.Write_Com((CCom_Interface*)ComInterface.dllHandle, ComhPort, (sbyte*)(p + offset), count);
+			else if (UsbhPort != null)
+				UsbInterface.Write_Usb(UsbhPort, (sbyte*)(p + offset), count);
+		}
+	}
+
+	/// <summary>
+	/// The most bytes every reader can still take.
+	/// </summary>
+	private int FreeSpace()
+	{
+		int free = readBuf.Length;
+		for (int i = 0; i < StreamArr.Length; i++)
+			free = Math.Min(free, StreamArr[i].Length - StreamArr[i].Count);
+		return free;
+	}
+
+	/// <summary>
+	/// Hands the first count bytes of readBuf to every reader, the log and the bridge.
+	/// </summary>
+	private void PassOn(int count)
+	{
+		if (count <= 0)
+			return;
+		for (int i = 0; i < StreamArr.Length; i++)
+			StreamArr[i].Write(readBuf, 0, count);
+		if (bw != null)
+			bw.Write(readBuf, 0, count);
+		if (BridgeStream != null)
+			BridgeStream.Write(readBuf, 0, count);
+	}
+
+	/// <summary>
+	/// Reads the COM port or the recorded file; at the file's end every reader is ended.
+	/// </summary>
+	private unsafe void FillBuffer(object sender, EventArgs e)
+	{
+		FillBufferMut.WaitOne();
+		try
+		{
+			int count = FreeSpace();
+			if (ComhPort != null)
+			{
+				fixed (byte* p = readBuf)
+					count = Module1.Read_Com((CCom_Interface*)ComInterface.dllHandle, ComhPort, (sbyte*)p, count);
+			}
+			else if (MyFile != null && count > 0)
+			{
+				count = MyFile.Read(readBuf, 0, count);
+				if (count == 0)
+					for (int i = 0; i < StreamArr.Length; i++)
+						StreamArr[i].EndWrite();
+			}
+			else
+				count = 0;
+			PassOn(count);
+		}
+		finally
+		{
+			FillBufferMut.ReleaseMutex();
+		}
+	}
+
+	/// <summary>
+	/// Reads what the USB device has sent.
+	/// </summary>
+	private unsafe void usbFillBuffer(object sender, EventArgs e)
+	{
+		usbFillBufferMut.WaitOne();
+		try
+		{
+			if (UsbhPort != null)
+				fixed (byte* p = readBuf)
+					PassOn(Module1.Read_Usb((CUsb_Interface*)UsbInterface.dllHandle, UsbhPort, (sbyte*)p, FreeSpace()));
+		}
+		finally
+		{
+			usbFillBufferMut.ReleaseMutex();
+		}
+	}
 
 	private void RemoveReadBufferDummy(object sender, EventArgs e)
 	{

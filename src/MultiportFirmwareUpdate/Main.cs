@@ -9,6 +9,8 @@ using System.IO.Compression;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Runtime.ExceptionServices;
+using System.Text;
+using GNNAV2;
 
 namespace MultiportFirmwareUpdate
 {
@@ -95,6 +97,22 @@ namespace MultiportFirmwareUpdate
         private delegate void UpdateUI(int pos);
         private delegate void UpdateB(bool enable);
         private delegate void UpdateE();
+
+        private const byte STX = 0x02, EOT = 0x04, ACK = 0x06, NAK = 0x15;
+
+        public unsafe Main()
+        {
+            InitializeComponent();
+            UsbInterface = new Usb_Port();
+            sendModem = (Ymodem*)Module1.@new((uint)sizeof(Ymodem));
+            // The request that restarts the navigator in its boot loader.
+            bootMemory = Encoding.ASCII.GetBytes("BOOT\r\n");
+            UpdateProgressDelegate = new UpdateUI(UpdateProgress);
+            UpdatePacketDelegate = new UpdateUI(UpdatePacket);
+            UpdateButtonDelegate = new UpdateB(UpdateButton);
+            ErrorShowDelegate = new UpdateE(ErrorShow);
+            CheckDeviceStatus();
+        }
 
         private void DisposeComponents()
         {
@@ -619,6 +637,275 @@ namespace MultiportFirmwareUpdate
             }
             deviceCon = false;
             return true;
+        }
+
+        /// <summary>
+        /// Returns the attached navigator's connection name, or null when none is attached. A
+        /// navigator that went away drops the connection.
+        /// </summary>
+        private unsafe string CheckDeviceStatus()
+        {
+            sbyte* name = stackalloc sbyte[260];
+            name[0] = 0;
+            deviceExistOld = deviceExist;
+            deviceExist = UsbInterface.Check_Device(name);
+            if (deviceExistOld && !deviceExist)
+                DisconnectRevDev();
+            return deviceExist ? new string(name) : null;
+        }
+
+        /// <summary>
+        /// Opens the navigator and starts pumping what it sends into refDevData.stream. The device
+        /// is checked first, so a navigator that went away is not taken as connected. On failure
+        /// the window is usable again and shows "Error!".
+        /// </summary>
+        private bool ConnectRefDev()
+        {
+            string name = CheckDeviceStatus();
+            if (deviceCon)
+                return true;
+            RefDevRunTimePara para = new RefDevRunTimePara();
+            para.ConName = name;
+            para.readStream = new SyncStream(para.ConName, DevConfigs.ReceiverBrand.HD);
+            if (!para.readStream.Open())
+            {
+                para.readStream.Dispose();
+                BeginInvoke(UpdateButtonDelegate, new object[] { true });
+                BeginInvoke(ErrorShowDelegate);
+                return false;
+            }
+            para.stream = para.readStream.GetReadBuffer();
+            para.usbDevThread = new Thread(new ParameterizedThreadStart(usbReadThread));
+            refDevData = para;
+            para.usbDevThread.Start(para);
+            deviceCon = true;
+            return true;
+        }
+
+        /// <summary>
+        /// True only when the navigator runs the application firmware this updater is for (USB
+        /// device release 1.10); its boot loader reports another release.
+        /// </summary>
+        private unsafe bool CheckUsbVersion()
+        {
+            usb_info info;
+            return UsbInterface.Get_USBInfo(&info)->version == 0x0110;
+        }
+
+        private void CheckPatchVersion()
+        {
+            SendPort.SendCmd("VER\r\n");
+            try
+            {
+                byte[] answer = SendPort.ReadLine();
+                patchStatus = answer != null && Encoding.ASCII.GetString(answer).StartsWith("VER ");
+            }
+            catch (TimeoutException)
+            {
+                patchStatus = false;
+            }
+        }
+
+        private void bootMemoryWrite()
+        {
+            refDevData.stream.SendCmd(bootMemory, 0, bootMemory.Length);
+        }
+
+        /// <summary>
+        /// Asks the navigator for the location points in the range textUpAddr (hex) and textUpLen
+        /// give and writes them, a line each, to filePath. The navigator ends them with END.
+        /// </summary>
+        private void UpdataThread()
+        {
+            BeginInvoke(UpdateButtonDelegate, new object[] { false });
+            bool ok = patchStatus;
+            try
+            {
+                if (ok)
+                {
+                    SendPort.SendCmd("READ " + textUpAddr.Text + " " + textUpLen.Text + "\r\n");
+                    byte[] line;
+                    using (FileStream file = File.Create(filePath))
+                    {
+                        while ((line = SendPort.ReadLine()) != null && Encoding.ASCII.GetString(line) != "END")
+                        {
+                            file.Write(line, 0, line.Length);
+                            file.Write(new byte[] { 13, 10 }, 0, 2);
+                        }
+                    }
+                    ok = line != null;
+                }
+            }
+            catch (TimeoutException)
+            {
+                ok = false;
+            }
+            BeginInvoke(UpdateButtonDelegate, new object[] { true });
+            if (!ok)
+                BeginInvoke(ErrorShowDelegate);
+        }
+
+        /// <summary>
+        /// Writes the course data file to the navigator's flash at textBoxGtaAddr by YMODEM.
+        /// </summary>
+        private unsafe void GtadownThread()
+        {
+            BeginInvoke(UpdateButtonDelegate, new object[] { false });
+            bool ok = patchStatus;
+            FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+            try
+            {
+                if (ok)
+                {
+                    // ReadBytesFromStream leaves out the first 16 bytes unless gtaType is 2.
+                    int size = (int)stream.Length - (gtaType != 2 ? 16 : 0);
+                    byte[] buffer = new byte[0x100000 + FirmwareMaxPacketLen];
+                    SendPort.SendCmd("FLASH " + textBoxGtaAddr.Text + "\r\n");
+                    ok = ModemBegin(Path.GetFileName(filePath), size);
+                    for (int len = ReadBytesFromStream(stream, buffer, true); ok && len > 0; len = ReadBytesFromStream(stream, buffer, false))
+                        ok = ModemData(buffer, len);
+                    ok = ok && ModemEnd();
+                }
+            }
+            catch (TimeoutException)
+            {
+                ok = false;
+            }
+            stream.Close();
+            sendModem->ended = 1;
+            BeginInvoke(UpdateButtonDelegate, new object[] { true });
+            if (!ok)
+                BeginInvoke(ErrorShowDelegate);
+        }
+
+        /// <summary>
+        /// Unpacks the firmware, restarts the navigator in its boot loader and sends the firmware
+        /// to it by YMODEM under the chosen file's name with the ending .bin.
+        /// </summary>
+        private unsafe void FirmwareThread()
+        {
+            BeginInvoke(UpdateButtonDelegate, new object[] { false });
+            string binPath = Path.GetTempFileName();
+            GZipDecompress(filePath, binPath);
+            byte[] firmware = File.ReadAllBytes(binPath);
+            File.Delete(binPath);
+            bool ok = false;
+            try
+            {
+                if (firmware.Length > 0)
+                {
+                    usbIntoBootTwo();
+                    // The boot loader has 10 s to answer after the restart.
+                    for (int i = 0; i < 100 && !ok; i++)
+                    {
+                        Thread.Sleep(100);
+                        ok = usbIntoBootOne();
+                    }
+                }
+                if (ok && ConnectRefDev())
+                {
+                    SendPort = refDevData.stream;
+                    SendPort.ReadTimeout = 25000;
+                    ok = ModemBegin(Path.GetFileNameWithoutExtension(filePath) + ".bin", firmware.Length)
+                        && ModemData(firmware, firmware.Length) && ModemEnd();
+                }
+                else
+                    ok = false;
+            }
+            catch (TimeoutException)
+            {
+                ok = false;
+            }
+            sendModem->ended = 1;
+            BeginInvoke(UpdateButtonDelegate, new object[] { true });
+            if (!ok)
+                BeginInvoke(ErrorShowDelegate);
+        }
+
+        /// <summary>
+        /// Sends one YMODEM frame until the navigator acknowledges it. A NAK sends it again, up to
+        /// 10 times; anything else (CAN, or the end of the stream) fails the transfer.
+        /// </summary>
+        private bool ModemFrame(byte[] frame)
+        {
+            for (int tries = 0; tries < 10; tries++)
+            {
+                SendPort.SendCmd(frame, 0, frame.Length);
+                int answer = SendPort.ReadByte();
+                if (answer == ACK)
+                    return true;
+                if (answer != NAK)
+                    return false;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Sends count bytes of data from offset as block number, padded to 1024 bytes with pad,
+        /// with its CRC-16.
+        /// </summary>
+        private bool ModemBlock(int number, byte[] data, int offset, int count, byte pad)
+        {
+            byte[] frame = new byte[FirmwareMaxPacketLen + 5];
+            frame[0] = STX;
+            frame[1] = (byte)number;
+            frame[2] = (byte)~number;
+            int crc = 0;
+            for (int i = 0; i < FirmwareMaxPacketLen; i++)
+            {
+                frame[i + 3] = i < count ? data[offset + i] : pad;
+                crc ^= frame[i + 3] << 8;
+                for (int bit = 0; bit < 8; bit++)
+                    crc = (crc << 1) ^ ((crc & 0x8000) != 0 ? 0x1021 : 0);
+            }
+            frame[FirmwareMaxPacketLen + 3] = (byte)(crc >> 8);
+            frame[FirmwareMaxPacketLen + 4] = (byte)crc;
+            return ModemFrame(frame);
+        }
+
+        /// <summary>
+        /// Starts sending size bytes under name: waits for the navigator's 'C', sends block 0 with
+        /// the name and size and waits for 'C' again. ModemTrd shows the progress until it ends.
+        /// </summary>
+        private unsafe bool ModemBegin(string name, int size)
+        {
+            sendModem->total = size;
+            sendModem->remaining = size;
+            sendModem->ended = 0;
+            ModemTrd = new Thread(new ThreadStart(readSendModem));
+            ModemTrd.Start();
+            byte[] header = Encoding.Default.GetBytes(name + "\0" + size + "\0");
+            return SendPort.ReadByte() == 'C' && ModemBlock(0, header, 0, header.Length, 0) && SendPort.ReadByte() == 'C';
+        }
+
+        /// <summary>
+        /// Sends count bytes as the next blocks, the last one padded with 0x1A.
+        /// </summary>
+        private unsafe bool ModemData(byte[] data, int count)
+        {
+            for (int offset = 0; offset < count; offset += FirmwareMaxPacketLen)
+            {
+                int number = (sendModem->total - sendModem->remaining) / FirmwareMaxPacketLen + 1;
+                int length = Math.Min(FirmwareMaxPacketLen, count - offset);
+                if (!ModemBlock(number, data, offset, length, 0x1A))
+                    return false;
+                sendModem->remaining -= length;
+                BeginInvoke(UpdatePacketDelegate, new object[] { number });
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Ends the file with EOT and the batch with an empty block 0.
+        /// </summary>
+        private bool ModemEnd()
+        {
+            return ModemFrame(new byte[] { EOT }) && SendPort.ReadByte() == 'C' && ModemBlock(0, new byte[0], 0, 0, 0);
+        }
+
+        private void UpdatePacket(int pos)
+        {
+            labelPackets.Text = pos.ToString();
         }
 
         private void UpdateProgress(int pos)
