@@ -802,15 +802,14 @@ namespace MultiportFirmwareUpdate
                         ok = usbIntoBootOne();
                     }
                 }
-                if (ok && ConnectRefDev())
+                ok = ok && ConnectRefDev();
+                if (ok)
                 {
                     SendPort = refDevData.stream;
                     SendPort.ReadTimeout = 25000;
                     ok = ModemBegin(Path.GetFileNameWithoutExtension(filePath) + ".bin", firmware.Length)
                         && ModemData(firmware, firmware.Length) && ModemEnd();
                 }
-                else
-                    ok = false;
             }
             catch (TimeoutException)
             {
