@@ -24,6 +24,7 @@ public class Com_Port : IDisposable
     {
         if (dllHandle != null)
             Module1.delete(dllHandle);
+        dllHandle = null;
     }
 
     public unsafe void* Open_Com(sbyte* name, int baud)

@@ -206,6 +206,8 @@ public class FIFOStream : IDisposable
 			do
 			{
 				Thread.Sleep(20);
+				if (m_EndOfStream && m_Count == 0)
+					return -1;
 				if (m_ReadTimeout > 0 && Environment.TickCount - tempSTC > m_ReadTimeout)
 					throw new TimeoutException("ReadByte Timeout");
 
@@ -446,7 +448,7 @@ public class FIFOStream : IDisposable
 				
 				if (m_Count > len)
 					m_Count = len;
-				WritePos = m_Count;
+				WritePos = (m_Count == len) ? 0 : m_Count;
 
 				InternalBuf = tempArray;
 				ReadWriteMut.ReleaseMutex();
@@ -587,7 +589,10 @@ public class FIFOStream : IDisposable
 	protected virtual   void Dispose(bool disposing)
 	{
 		if (disposing)
+		{
 			this.Close();
+			ReadWriteMut.Close();
+		}
 	}
 	public void Dispose()
 	{

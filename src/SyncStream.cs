@@ -32,6 +32,7 @@ public partial class SyncStream : IDisposable
 	private int mBaudRate;
 	private unsafe sbyte* ComName = null;
 	private int mReadTimeout;
+	private int mWriteTimeout;
 
 	/// <summary>
 	/// A source on a COM port name (selected with CheckComStatus(true)) or a USB connection name.
@@ -177,6 +178,7 @@ public partial class SyncStream : IDisposable
 			try
 			{
 				ReleaseStreams();
+				LogPath = null;
 			}
 			finally
 			{
@@ -397,8 +399,8 @@ public partial class SyncStream : IDisposable
 
 	public int WriteTimeout
 	{
-		get { return mReadTimeout; }
-		set { mReadTimeout = value; }
+		get { return mWriteTimeout; }
+		set { mWriteTimeout = value; }
 	}
 
 	public unsafe bool IsOpen

@@ -40,6 +40,7 @@ public class Usb_Port : IDisposable
     {
         if (dllHandle != null)
             Module1.delete(dllHandle);
+        dllHandle = null;
     }
 
 

@@ -35,9 +35,21 @@ public class LibraryTests
                 Assert.Equal(line, Encoding.ASCII.GetString(reader.ReadLine()));
             Assert.Null(reader.ReadLine());
         }
-        source.LogPath = null;
-        Assert.Equal(File.ReadAllBytes(folder + "/rec.nmea"), File.ReadAllBytes(folder + "/log.bin"));
         source.Dispose();
+        Assert.Equal(File.ReadAllBytes(folder + "/rec.nmea"), File.ReadAllBytes(folder + "/log.bin"));
+    }
+
+    [Fact]
+    public void ReadByte_WithoutTimeout_ReturnsEndOnceTheWriterEnds()
+    {
+        FIFOStream reader = new FIFOStream(16, DevConfigs.ReceiverBrand.HD);
+        int result = 0;
+        Thread read = new Thread(() => result = reader.ReadByte()) { IsBackground = true };
+        read.Start();
+        Thread.Sleep(100);
+        reader.EndWrite();
+        Assert.True(read.Join(5000));
+        Assert.Equal(-1, result);
     }
 
     [Fact]
@@ -103,5 +115,23 @@ public class LibraryTests
             log.devConfigs->rcvrbrand = DevConfigs.ReceiverBrand.Ublox;
             Assert.Null(log.GetBrandName());
         }
+    }
+
+    [Fact]
+    public unsafe void Dispose_ReleasesEachNativeObjectOnce()
+    {
+        Com_Port com = new Com_Port();
+        Usb_Port usb = new Usb_Port();
+        ComConfigsWrapper comConfigs = new ComConfigsWrapper();
+        UsbConfigsWrapper usbConfigs = new UsbConfigsWrapper();
+        LogConfigsWrapper logConfigs = new LogConfigsWrapper();
+        foreach (IDisposable owner in new IDisposable[] { com, usb, comConfigs, usbConfigs, logConfigs })
+            owner.Dispose();
+        Assert.True(com.dllHandle == null && usb.dllHandle == null);
+        Assert.True(comConfigs.devConfigs == null && comConfigs.comConfigs == null);
+        Assert.True(usbConfigs.devConfigs == null && usbConfigs.usbConfigs == null);
+        Assert.True(logConfigs.devConfigs == null && logConfigs.logConfigs == null);
+        foreach (IDisposable owner in new IDisposable[] { com, usb, comConfigs, usbConfigs, logConfigs })
+            owner.Dispose();
     }
 }

@@ -119,6 +119,8 @@ public class ProgramTests : IDisposable
     public void Connection_AnswersThroughItsReader_AndUnpluggingDropsIt()
     {
         Assert.True((bool)Call("ConnectRefDev"));
+        // The pump must not keep the program running once the window has closed.
+        Assert.True(((Thread)RefDev("usbDevThread")).IsBackground);
         FIFOStream reader = (FIFOStream)RefDev("stream");
         reader.ReadTimeout = 5000;
         reader.SendCmd("VER\r\n");
@@ -191,18 +193,22 @@ public class ProgramTests : IDisposable
         Call("usbIntoBootTwo");
         Assert.False((bool)Call("CheckUsbVersion"));
         Set("filePath", packed);
-        Call("FirmwareThread");
+        // The packed file is only read: it may be read-only, or open for reading elsewhere.
+        using (new FileStream(packed, FileMode.Open, FileAccess.Read, FileShare.Read))
+            Call("FirmwareThread");
         Assert.Equal(image, File.ReadAllBytes(Path.Combine(navi, Path.GetFileNameWithoutExtension(packed) + ".bin")));
         Assert.True((bool)Call("CheckUsbVersion"));
         Assert.Equal(0, Errors());
     }
 
     [Fact]
-    public void Firmware_NotPacked_ShowsErrorAndStoresNothing()
+    public void Firmware_NotPackedOrCorrupt_ShowsErrorAndStoresNothing()
     {
         Set("filePath", Temp("bad.cyfm", Encoding.ASCII.GetBytes("not a firmware")));
         Call("FirmwareThread");
-        Assert.Equal(1, Errors());
+        Set("filePath", Temp("corrupt.cyfm", new byte[] { 0x0A, 0x11, 0, 0 }.Concat(Random(3000)).ToArray()));
+        Call("FirmwareThread");
+        Assert.Equal(2, Errors());
         Assert.Empty(Directory.GetFiles(navi));
         Assert.True((bool)Call("CheckUsbVersion"));
     }

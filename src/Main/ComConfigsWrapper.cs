@@ -55,6 +55,7 @@ namespace Main
                 // Called on the object before Module1.delete frees its memory.
                 Module1.ComConfigs_ComConfig(comConfigs);
                 Module1.delete(comConfigs);
+                comConfigs = null;
             }
         }
         [HandleProcessCorruptedStateExceptions]

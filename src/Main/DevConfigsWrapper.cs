@@ -58,6 +58,7 @@ namespace Main
         {
             if (devConfigs != null)
                 Module1.DevConfigs_delete(devConfigs,1);
+            devConfigs = null;
         }
         protected virtual void Dispose(bool disposing)
         {

@@ -55,6 +55,7 @@ namespace Main
                 // Called on the object before Module1.delete frees its memory.
                 Module1.LogConfigs_LogConfig(logConfigs);
                 Module1.delete(logConfigs);
+                logConfigs = null;
             }
         }
         [HandleProcessCorruptedStateExceptions]

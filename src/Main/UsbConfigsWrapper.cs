@@ -56,6 +56,7 @@ namespace Main
                 // Called on the object before Module1.delete frees its memory.
                 Module1.UsbConfigs_UsbConfig(usbConfigs);
                 Module1.delete(usbConfigs);
+                usbConfigs = null;
             }
         }
         [HandleProcessCorruptedStateExceptions]

@@ -676,6 +676,7 @@ namespace MultiportFirmwareUpdate
             }
             para.stream = para.readStream.GetReadBuffer();
             para.usbDevThread = new Thread(new ParameterizedThreadStart(usbReadThread));
+            para.usbDevThread.IsBackground = true;
             refDevData = para;
             para.usbDevThread.Start(para);
             deviceCon = true;
@@ -957,9 +958,10 @@ namespace MultiportFirmwareUpdate
         private bool GZipCompress(string infilename, string outfilename, byte[] header)
         {
             FileStream outFile = File.Create(outfilename);
+            FileStream inFile = null;
             try
             {
-                FileStream inFile = new FileStream(infilename, FileMode.Open, FileAccess.Read, FileShare.Read);
+                inFile = new FileStream(infilename, FileMode.Open, FileAccess.Read, FileShare.Read);
                 byte[] data = new byte[(int)inFile.Length];
                 if (inFile.Read(data, 0, data.Length) != data.Length)
                 {
@@ -1000,13 +1002,17 @@ namespace MultiportFirmwareUpdate
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                if (inFile != null)
+                    inFile.Close();
+                outFile.Close();
+                File.Delete(outfilename);
             }
             return false;
         }
 
         private void GZipDecompress(string infilename, string outfilename)
         {
-            FileStream inFile = new FileStream(infilename, FileMode.Open);
+            FileStream inFile = new FileStream(infilename, FileMode.Open, FileAccess.Read);
             FileStream outFile = File.Create(outfilename);
             try
             {
@@ -1022,21 +1028,26 @@ namespace MultiportFirmwareUpdate
                     // data.
                     inFile.Position = inFile.Position + headerLen;
                     GZipStream zip = new GZipStream(inFile, CompressionMode.Decompress);
-                    // The output buffer is sized at 100 times the compressed file length.
-                    // ReadAllBytesFromStream fills it in 100-byte steps without a bounds check, so
-                    // the decompressed size must stay below this.
-                    byte[] buffer = new byte[(int)inFile.Length * 100];
-                    int len = ReadAllBytesFromStream(zip, buffer);
+                    // The unpacked data is gathered whole, however far it expands.
+                    MemoryStream unpacked = new MemoryStream();
+                    zip.CopyTo(unpacked);
+                    byte[] buffer = unpacked.GetBuffer();
+                    int len = (int)unpacked.Length;
                     // skip the 16 byte MD5 checksum
                     outFile.Write(buffer, 16, len - 16);
                     zip.Close();
                 }
-                inFile.Close();
-                outFile.Close();
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                // A failed unpack leaves the output file empty, as a wrong prefix does.
+                outFile.SetLength(0);
+            }
+            finally
+            {
+                inFile.Close();
+                outFile.Close();
             }
         }
 
