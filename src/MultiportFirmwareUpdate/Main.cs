@@ -935,19 +935,17 @@ namespace MultiportFirmwareUpdate
         }
 
         /// <summary>
-        /// Polls the modem state every 10 ms until the byte at offset 14 becomes nonzero. Each pass
-        /// takes the int at offset 0 as the progress maximum and subtracts the int at offset 8 from
-        /// it. A result below 0 or above the maximum is shown as 0, so the progress bar never gets
-        /// an out-of-range value.
+        /// Polls the modem state every 10 ms until the send has ended. Each pass takes the total as
+        /// the progress maximum and subtracts what remains from it. A result below 0 or above the
+        /// maximum is shown as 0, so the progress bar never gets an out-of-range value.
         /// </summary>
         private unsafe void readSendModem()
         {
-            while (*((byte*)sendModem + 14) == 0)
+            while (sendModem->ended == 0)
             {
                 Thread.Sleep(10);
-                byte* modem = (byte*)sendModem;
-                progressMax = *(int*)modem;
-                int sent = *(int*)modem - *(int*)(modem + 8);
+                progressMax = sendModem->total;
+                int sent = sendModem->total - sendModem->remaining;
                 int pos = (sent >= 0 && sent <= progressMax) ? sent : 0;
                 // BeginInvoke queues the update on the UI thread and returns at once, because this
                 // loop runs on a worker thread.
