@@ -148,7 +148,7 @@ public partial class SyncStream : IDisposable
 		}
 	}
 
-	private void RemoveReadBufferDummy(object sender, EventArgs e)
+	private void OnReadBufferClosed(object sender, EventArgs e)
 	{
 		RemoveReadBuffer((FIFOStream)sender);
 	}
@@ -158,18 +158,18 @@ public partial class SyncStream : IDisposable
 		// The source is closed before the readers are unhooked, so they stop raising command,
 		// close and refill events back into this object.
 		Close();
-		for (int num = 0; num < StreamArr.Length; num++)
+		for (int i = 0; i < StreamArr.Length; i++)
 		{
-			StreamArr[num].EndWrite();
-			StreamArr[num].SendCommandEvent -= Write;
-			StreamArr[num].StreamClosed -= RemoveReadBufferDummy;
-			StreamArr[num].LowBuffer -= FillBuffer;
-			StreamArr[num].usbLowBuffer -= usbFillBuffer;
+			StreamArr[i].EndWrite();
+			StreamArr[i].SendCommandEvent -= Write;
+			StreamArr[i].StreamClosed -= OnReadBufferClosed;
+			StreamArr[i].LowBuffer -= FillBuffer;
+			StreamArr[i].usbLowBuffer -= usbFillBuffer;
 		}
 	}
 
 	[HandleProcessCorruptedStateExceptions]
-	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	protected virtual void Dispose(bool disposing)
 	{
 		if (disposing)
 		{
@@ -184,11 +184,11 @@ public partial class SyncStream : IDisposable
 			{
 				try
 				{
-					((IDisposable)ComInterface).Dispose();
+					ComInterface.Dispose();
 				}
 				finally
 				{
-					((IDisposable)UsbInterface).Dispose();
+					UsbInterface.Dispose();
 				}
 			}
 		}
@@ -200,29 +200,27 @@ public partial class SyncStream : IDisposable
 		GC.SuppressFinalize(this);
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool Open()
 	{
 		// The source is chosen in a fixed order: a flagged COM port first, then a recorded file
 		// path, and only then USB.
 		if (comExist)
 		{
-			bool flag = false;
+			bool opened = false;
 			while (true)
 			{
-				if (flag)
+				if (opened)
 				{
 					break;
 				}
 				try
 				{
-					void* comhPort = ComInterface.Open_Com(ComName, (!comExist) ? 0 : mBaudRate);
-					ComhPort = comhPort;
-					if (comhPort == null)
+					ComhPort = ComInterface.Open_Com(ComName, (!comExist) ? 0 : mBaudRate);
+					if (ComhPort == null)
 					{
 						return false;
 					}
-					flag = true;
+					opened = true;
 				}
 				catch (IOException)
 				{
@@ -275,10 +273,9 @@ public partial class SyncStream : IDisposable
 			{
 				if (comExist)
 				{
-					void* comhPort = ComhPort;
-					if (comhPort != null)
+					if (ComhPort != null)
 					{
-						ComInterface.Close_Com(comhPort);
+						ComInterface.Close_Com(ComhPort);
 						ComhPort = null;
 					}
 				}
@@ -289,10 +286,9 @@ public partial class SyncStream : IDisposable
 		}
 		else
 		{
-			FileStream myFile = MyFile;
-			if (myFile != null)
+			if (MyFile != null)
 			{
-				myFile.Close();
+				MyFile.Close();
 				MyFile = null;
 			}
 			else if (UsbhPort != null)
@@ -313,39 +309,38 @@ public partial class SyncStream : IDisposable
 	}
 	public FIFOStream GetReadBuffer()
 	{
-		FIFOStream fIFOStream = new FIFOStream(SyncStream.BufferSize, this.brand);
-		fIFOStream.SendCommandEvent += new FIFOStream.SendCommand(this.Write);
-		fIFOStream.StreamClosed += new EventHandler(this.RemoveReadBufferDummy);
-		fIFOStream.LowBuffer += new EventHandler(this.FillBuffer);
-		fIFOStream.usbLowBuffer += new EventHandler(this.usbFillBuffer);
+		FIFOStream stream = new FIFOStream(SyncStream.BufferSize, this.brand);
+		stream.SendCommandEvent += new FIFOStream.SendCommand(this.Write);
+		stream.StreamClosed += new EventHandler(this.OnReadBufferClosed);
+		stream.LowBuffer += new EventHandler(this.FillBuffer);
+		stream.usbLowBuffer += new EventHandler(this.usbFillBuffer);
 		if (this.comExist)
 		{
 			// Readers created while COM is selected get a low-buffer threshold of 1.0; readers for
 			// other sources keep their default.
-			fIFOStream.LowBufThreshold = 1.0;
+			stream.LowBufThreshold = 1.0;
 		}	
 		Array.Resize<FIFOStream>(ref this.StreamArr, this.StreamArr.Length + 1);
-		this.StreamArr[this.StreamArr.Length - 1] = fIFOStream;
-		return this.StreamArr[this.StreamArr.Length - 1];
+		this.StreamArr[this.StreamArr.Length - 1] = stream;
+		return stream;
 	}
 	public void RemoveReadBuffer(FIFOStream stream)
 	{
-		int num = 0;
-		FIFOStream[] streamArr = this.StreamArr;
-		int num2 = streamArr.Length;
-		for (int num3 = num2; num < num3; num++)
+		int index = 0;
+		int count = this.StreamArr.Length;
+		for (; index < count; index++)
 		{
-			if (streamArr[num] == stream)
+			if (this.StreamArr[index] == stream)
 			{
 				break;
 			}
 		}
-		if (num < num2)
+		if (index < count)
 		{
 			// Swap-remove: the last reader fills the freed slot and the array shrinks by one, so
 			// reader order is not kept. Only the first match is removed, and a stream that is not
 			// in the array leaves it unchanged.
-			streamArr[num] = streamArr[num2 - 1];
+			this.StreamArr[index] = this.StreamArr[count - 1];
 			Array.Resize<FIFOStream>(ref this.StreamArr, this.StreamArr.Length - 1);
 		}
 	}
@@ -362,7 +357,7 @@ public partial class SyncStream : IDisposable
 		}
 	}
 
-	public void CheckComStatus([MarshalAs(UnmanagedType.U1)] bool status)
+	public void CheckComStatus(bool status)
 	{
 		comExist = status;
 	}
@@ -405,38 +400,19 @@ public partial class SyncStream : IDisposable
 
 	public unsafe bool IsOpen
 	{
-		[return: MarshalAs(UnmanagedType.U1)]
 		get
 		{
 			// Once COM is selected, only the COM handle decides the result, even if a USB handle
 			// or file is still held.
 			if (comExist)
 			{
-				int num;
-				if ((long)ComhPort == 0)
-				{
-					num = 0;
-				}
-				else
-				{
-					num = 1;
-				}
-				return num != 0;
+				return ComhPort != null;
 			}
 			if (UsbhPort != null && usbExist)
 			{
 				return true;
 			}
-			int num2;
-			if (this.MyFile == null)
-			{
-				num2 = 0;
-			}
-			else
-			{
-				num2 = 1;
-			}
-			return num2 != 0;
+			return this.MyFile != null;
 		}
 	}
 	public unsafe int BaudRate
@@ -453,10 +429,9 @@ public partial class SyncStream : IDisposable
 			// rate is still stored so the next Open uses it.
 			if (comExist)
 			{
-				void* comhPort = ComhPort;
-				if (comhPort != null)
+				if (ComhPort != null)
 				{
-					ComInterface.Set_Com(comhPort, value);
+					ComInterface.Set_Com(ComhPort, value);
 					mBaudRate = value;
 				}
 				else
