@@ -127,10 +127,9 @@ public class FIFOStream : IDisposable
 	/// <returns></returns>
 	public int Peek()
 	{
-		double tempD3 = m_LowBufThreshold;
 		// Every read path first compares the fill level with Length * LowBufThreshold and raises
 		// LowBuffer when it is below. A threshold of 0 never raises it.
-		if (m_Count < InternalBuf.Length * tempD3)
+		if (m_Count < InternalBuf.Length * m_LowBufThreshold)
 			if (LowBuffer != null)
 				LowBuffer(this, null);
 		if (m_Count == 0)
@@ -147,8 +146,7 @@ public class FIFOStream : IDisposable
 	/// <returns></returns>
 	public int Read(byte[] buf, int offset, int count)
 	{
-		double tempD1 = m_LowBufThreshold;
-		if (m_Count < InternalBuf.Length * tempD1)
+		if (m_Count < InternalBuf.Length * m_LowBufThreshold)
 			if (LowBuffer != null)
 				LowBuffer(this, null);
 		// The count is clamped to the bytes available, so a short read returns fewer bytes than
@@ -158,25 +156,21 @@ public class FIFOStream : IDisposable
 		int maxToWrite = m_Count;
 		if (count > maxToWrite)
 			toWrite = maxToWrite;
-		byte[] theByteArray0 = InternalBuf;
-		int theLen1 = theByteArray0.Length;
-		int tmpreadPos = ReadPos;
 		// Copy in two parts when the data wraps. Example: with Length 10, ReadPos 8 and 5 bytes,
 		// bytes 8-9 are copied first, then bytes 0-2.
-		if (tmpreadPos + toWrite > theLen1)
+		if (ReadPos + toWrite > InternalBuf.Length)
 		{
-			int Blen = theLen1 - tmpreadPos;
-			Array.Copy(theByteArray0, tmpreadPos, buf, offset, Blen);
+			int Blen = InternalBuf.Length - ReadPos;
+			Array.Copy(InternalBuf, ReadPos, buf, offset, Blen);
 			Array.Copy(InternalBuf, 0, buf, Blen + offset, toWrite - Blen);
 		}
 		else
-			Array.Copy(theByteArray0, tmpreadPos, buf, offset, toWrite);
+			Array.Copy(InternalBuf, ReadPos, buf, offset, toWrite);
 
 		ReadPos = (ReadPos + toWrite) % InternalBuf.Length;
 
-		int tempInt1 = m_Count - toWrite;
-		m_Count = tempInt1;
-		if (tempInt1 < 0)
+		m_Count -= toWrite;
+		if (m_Count < 0)
 			m_Count = 0;
 
 		ReadWriteMut.ReleaseMutex();
@@ -195,12 +189,11 @@ public class FIFOStream : IDisposable
 		if (m_EndOfStream && m_Count == 0)
 			return -1;
 
-		double tempD3 = m_LowBufThreshold;
-		if (!m_EndOfStream && m_Count < InternalBuf.Length * tempD3)
+		if (!m_EndOfStream && m_Count < InternalBuf.Length * m_LowBufThreshold)
 			if (LowBuffer != null)
 				LowBuffer(this, null);
 
-		int tempSTC = Environment.TickCount;
+		int tickStartCount = Environment.TickCount;
 		if (m_Count == 0)
 		{
 			do
@@ -208,7 +201,7 @@ public class FIFOStream : IDisposable
 				Thread.Sleep(20);
 				if (m_EndOfStream && m_Count == 0)
 					return -1;
-				if (m_ReadTimeout > 0 && Environment.TickCount - tempSTC > m_ReadTimeout)
+				if (m_ReadTimeout > 0 && Environment.TickCount - tickStartCount > m_ReadTimeout)
 					throw new TimeoutException("ReadByte Timeout");
 
 				if (LowBuffer != null)
@@ -219,11 +212,8 @@ public class FIFOStream : IDisposable
 		ReadWriteMut.WaitOne();
 
 
-		int tempReadPos = ReadPos;
-
-		byte[] theByteArray0 = InternalBuf;
-		int rtnVal = theByteArray0[tempReadPos];
-		ReadPos = (tempReadPos + 1) % theByteArray0.Length;
+		int rtnVal = InternalBuf[ReadPos];
+		ReadPos = (ReadPos + 1) % InternalBuf.Length;
 
 		m_Count--;
 
@@ -239,7 +229,7 @@ public class FIFOStream : IDisposable
 	public byte[] ReadLine()
 	{
 		byte[] _ReadLine = null;
-		int tempPos = ReadPos;
+		int scanStart = ReadPos;
 		bool FirstScan = true;
 
 		int tickStartCount = Environment.TickCount;
@@ -247,8 +237,7 @@ public class FIFOStream : IDisposable
 		int currentCheckStatus = 0;
 		while (!m_ErrorOccured)
 		{
-			double tempD3 = m_LowBufThreshold;
-			if (m_Count < InternalBuf.Length * tempD3)
+			if (m_Count < InternalBuf.Length * m_LowBufThreshold)
 				if (LowBuffer != null)
 					LowBuffer(this, null);
 				
@@ -259,9 +248,8 @@ public class FIFOStream : IDisposable
 				// The frame-or-text choice is made once per call, from the first two unread bytes.
 				if (currentCheckStatus == 0)
 				{
-					int tempNum1 = ReadPos;
-					if (InternalBuf[(tempNum1) % InternalBuf.Length] == BinaryDataPrefix[0] &&
-						InternalBuf[(tempNum1 + 1) % InternalBuf.Length] == BinaryDataPrefix[1])
+					if (InternalBuf[ReadPos % InternalBuf.Length] == BinaryDataPrefix[0] &&
+						InternalBuf[(ReadPos + 1) % InternalBuf.Length] == BinaryDataPrefix[1])
 					{
 						currentCheckStatus = 1;
 						// The header must be complete before the payload length can be read.
@@ -275,30 +263,24 @@ public class FIFOStream : IDisposable
 				
 				if (currentCheckStatus > 0)				
 				{
-					int PLLOff = PlayloadLenOffset;
-					if (readCount >= PLLOff + 2)
+					if (readCount >= PlayloadLenOffset + 2)
 					{
 						int PL_length = 0;
-						int len = 0;
-						byte[] theByteArray;
-						int PLLOff_p_ReadPos = PLLOff + ReadPos;
+						int len = InternalBuf.Length;
+						int lengthPos = PlayloadLenOffset + ReadPos;
 
 						if (BigEndian)
 						{
-							theByteArray = InternalBuf;
-							len = theByteArray.Length;
-							PL_length = theByteArray[PLLOff_p_ReadPos % len] * 256 + theByteArray[(PLLOff_p_ReadPos + 1) % len];
+							PL_length = InternalBuf[lengthPos % len] * 256 + InternalBuf[(lengthPos + 1) % len];
 						}
 						else
 						{
-							theByteArray = InternalBuf;
-							len = theByteArray.Length;
-							PL_length = theByteArray[(PLLOff_p_ReadPos + 1) % len] * 256 + theByteArray[(PLLOff_p_ReadPos) % len];
+							PL_length = InternalBuf[(lengthPos + 1) % len] * 256 + InternalBuf[lengthPos % len];
 						}
 
 						// Frame size is AfterPLLength + length offset + payload length + 2.
 						// Example for Ublox: 4 + 2 + 10 + 2 = 18 bytes for a 10-byte payload.
-						int checklength = AfterPLLength + PLLOff + PL_length + 2;
+						int checklength = AfterPLLength + PlayloadLenOffset + PL_length + 2;
 						// A frame that could never fit in the buffer returns a single byte, so the
 						// scan can move forward and resynchronise.
 						if (checklength > len)
@@ -319,24 +301,24 @@ public class FIFOStream : IDisposable
 				}
 				else if (currentCheckStatus < 0)
 				{
-					// Scans from tempPos up to WritePos for '\n'. tempPos keeps the scan position
+					// Scans from scanStart up to WritePos for '\n'. scanStart keeps the scan position
 					// between polls, so bytes already checked are not scanned again.
 					ReadWriteMut.WaitOne();
-					int tempNum1 = tempPos;
-					int tempNum2 = WritePos;
+					int scanPos = scanStart;
+					int writePos = WritePos;
 					bool lineFound = false;
 					while (true)
 					{
-						if (!FirstScan && (tempNum1 == tempNum2 || tempNum1 >= InternalBuf.Length))
+						if (!FirstScan && (scanPos == writePos || scanPos >= InternalBuf.Length))
 							break;
 
 						FirstScan = false;
-						if (InternalBuf[tempNum1] == '\n')
+						if (InternalBuf[scanPos] == '\n')
 						{
 							lineFound = true;
 							break;
 						}
-						tempNum1 = tempNum1 + 1;
+						scanPos = scanPos + 1;
 					}
 
 					if (lineFound)
@@ -344,46 +326,41 @@ public class FIFOStream : IDisposable
 						int tempReadPos = ReadPos;
 						// A negative distance means the line wraps past the end of the buffer.
 						// Adding Length gives the real byte count.
-						int tempCountInt = tempNum1 - tempReadPos;
-						int tempNum0 = tempCountInt;
-						if (tempNum0 < 0)
-							tempNum0 = InternalBuf.Length + tempCountInt;
-						int readByteCnt = tempNum0 + 1;
+						int lineLength = scanPos - tempReadPos;
+						if (lineLength < 0)
+							lineLength = InternalBuf.Length + lineLength;
+						int readByteCnt = lineLength + 1;
 
-						if (tempNum1 != tempReadPos)
+						if (scanPos != tempReadPos)
 						{
-							byte[] theByteArray0 = InternalBuf;
-							int theArrayLen0 = theByteArray0.Length;
-							byte thousT = theByteArray0[(tempNum1 + theArrayLen0 - 1) % theArrayLen0];
-							if (thousT == '\r')
-								tempNum0 = tempNum0 - 1;
+							if (InternalBuf[(scanPos + InternalBuf.Length - 1) % InternalBuf.Length] == '\r')
+								lineLength = lineLength - 1;
 						}
 
 
-						_ReadLine = new byte[tempNum0];
+						_ReadLine = new byte[lineLength];
 
-						if (tempNum1 < tempReadPos)
+						if (scanPos < tempReadPos)
 						{
-							byte[] theByteArray = InternalBuf;
-							int blen = theByteArray.Length - tempReadPos;
-							if (blen > tempNum0)
-								Array.Copy(theByteArray, tempReadPos, _ReadLine, 0, tempNum0);
+							int blen = InternalBuf.Length - tempReadPos;
+							if (blen > lineLength)
+								Array.Copy(InternalBuf, tempReadPos, _ReadLine, 0, lineLength);
 							else
 							{
-								Array.Copy(theByteArray, tempReadPos, _ReadLine, 0, blen);
-								Array.Copy(InternalBuf, 0, _ReadLine, blen, tempNum0 - blen);
+								Array.Copy(InternalBuf, tempReadPos, _ReadLine, 0, blen);
+								Array.Copy(InternalBuf, 0, _ReadLine, blen, lineLength - blen);
 							}
 						}
 						else
-							Array.Copy(InternalBuf, tempReadPos, _ReadLine, 0, tempNum0);
+							Array.Copy(InternalBuf, tempReadPos, _ReadLine, 0, lineLength);
 
 						// The '\n' itself is consumed but not returned. A preceding '\r' is also
 						// consumed, but it is left out of the copy.
 						m_Count -= readByteCnt;
-						ReadPos = (tempNum1 + 1) % InternalBuf.Length;
+						ReadPos = (scanPos + 1) % InternalBuf.Length;
 					}
 					ReadWriteMut.ReleaseMutex();
-					tempPos = tempNum1 % InternalBuf.Length;
+					scanStart = scanPos % InternalBuf.Length;
 				}
 			}
 
@@ -433,13 +410,8 @@ public class FIFOStream : IDisposable
 				
 				int len = InternalBuf.Length;
 
-				byte[] theByteArray0 = InternalBuf;
-				int readpos = ReadPos;
-				Array.Copy(theByteArray0, readpos, tempArray, 0, theByteArray0.Length - readpos);
-				
-				int tempLen1 = ReadPos;
-				theByteArray0 = InternalBuf;
-				Array.Copy(theByteArray0, 0, tempArray, theByteArray0.Length - tempLen1, tempLen1);
+				Array.Copy(InternalBuf, ReadPos, tempArray, 0, len - ReadPos);
+				Array.Copy(InternalBuf, 0, tempArray, len - ReadPos, ReadPos);
 
 				Array.Resize(ref tempArray, value);
 
@@ -496,17 +468,15 @@ public class FIFOStream : IDisposable
 
 		ReadWriteMut.WaitOne();
 
-		byte[] theByteArray0 = InternalBuf;
-		int len = theByteArray0.Length;
-		int tempwpos = WritePos;
-		if (tempwpos + count > len)
+		int len = InternalBuf.Length;
+		if (WritePos + count > len)
 		{
-			int BytesRemainFromEnd = len - tempwpos;
-			Array.Copy(buf, offset, theByteArray0, tempwpos, BytesRemainFromEnd);
+			int BytesRemainFromEnd = len - WritePos;
+			Array.Copy(buf, offset, InternalBuf, WritePos, BytesRemainFromEnd);
 			Array.Copy(buf, BytesRemainFromEnd + offset, InternalBuf, 0, count - BytesRemainFromEnd);
 		}
 		else
-			Array.Copy(buf, offset, theByteArray0, tempwpos, count);
+			Array.Copy(buf, offset, InternalBuf, WritePos, count);
 
 		WritePos = (WritePos + count) % InternalBuf.Length;
 		m_Count += count;
