@@ -116,10 +116,9 @@ namespace MultiportFirmwareUpdate
 
         private void DisposeComponents()
         {
-            Container container = components;
-            if (container != null)
+            if (components != null)
             {
-                ((IDisposable)container).Dispose();
+                components.Dispose();
             }
         }
 
@@ -1230,7 +1229,7 @@ namespace MultiportFirmwareUpdate
                     }
                     finally
                     {
-                        ((IDisposable)UsbInterface).Dispose();
+                        UsbInterface.Dispose();
                     }
                 }
             }
